@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using System.Diagnostics;
 
@@ -56,10 +58,12 @@ namespace mac2ip
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.RedirectStandardOutput = true;
             p.Start();
+            // Read all of the output first, so a table larger than the pipe cannot block arp.exe.
+            StringReader o = new StringReader(p.StandardOutput.ReadToEnd());
             p.WaitForExit();
 
             string ret = "";
-            string l = p.StandardOutput.ReadLine();
+            string l = o.ReadLine();
             while (l != null) {
                 string lowerl = l.ToLower();
                 if (lowerl.Contains(mac)) {
@@ -67,16 +71,16 @@ namespace mac2ip
                     ret = lowerl.Substring(0, lowerl.IndexOf(mac)).Trim();
                     break;
                 }
-                l = p.StandardOutput.ReadLine();
+                l = o.ReadLine();
             }
             return ret;
         }
 
         private static string mac2ip(string mac)
         {
-            // Get my IP Address
+            // Get my IPv4 Address
             IPAddress[] addresslist = Dns.GetHostAddresses("");
-            myip = addresslist[0].GetAddressBytes();
+            myip = Array.Find(addresslist, a => a.AddressFamily == AddressFamily.InterNetwork).GetAddressBytes();
 
             // Kept as int so that adding a distance up to 254 cannot wrap around as a byte would.
             int lastbyteofmyip = myip[myip.Length - 1];
