@@ -42,7 +42,7 @@ namespace mac2ip
             // the local /24-style range of the host.
             myip[myip.Length - 1] = last;
 
-			Ping pingSender = new Ping();
+			using Ping pingSender = new Ping();
 			pingSender.SendAsync(new IPAddress(myip), timeout, null);
 		}
 
@@ -51,7 +51,7 @@ namespace mac2ip
             // Both sides are lowercased so the match ignores case.
             mac = mac.ToLower();
 
-            Process p = new Process();
+            using Process p = new Process();
             p.StartInfo.FileName = "arp.exe";
             p.StartInfo.Arguments = ("-a");
             p.StartInfo.CreateNoWindow = true;
