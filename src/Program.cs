@@ -106,18 +106,18 @@ namespace mac2ip
             {
                 // ping to target IP address
                 bool p = false;
-                byte lasttobyteofsvr = 0;
+                byte lastbyteofsvr = 0;
                 if (lastbyteofmyip + lastbytedistance < 256)
                 {
-                    lasttobyteofsvr = (byte)(lastbyteofmyip + lastbytedistance);
-                    ping(lasttobyteofsvr, 500);
+                    lastbyteofsvr = (byte)(lastbyteofmyip + lastbytedistance);
+                    ping(lastbyteofsvr, 500);
                     p = true;
                 }
                 // The test is strictly greater than zero, so the .0 address is never probed.
                 if (lastbyteofmyip - lastbytedistance > 0)
                 {
-                    lasttobyteofsvr = (byte)(lastbyteofmyip - lastbytedistance);
-                    ping(lasttobyteofsvr, 500);
+                    lastbyteofsvr = (byte)(lastbyteofmyip - lastbytedistance);
+                    ping(lastbyteofsvr, 500);
                     p = true;
                 }
 
